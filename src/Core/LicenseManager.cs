@@ -12,7 +12,7 @@ namespace MotionExporter.Core
     public static class LicenseManager
     {
         // URL of the licence verification script
-        private static readonly string API_URL = "https://script.google.com/macros/s/YOUR_SCRIPT_ID/exec";
+        private static readonly string API_URL = Environment.GetEnvironmentVariable("ABC_EXPORTER_LICENSE_URL") ?? "https://script.google.com/macros/s/YOUR_SCRIPT_ID/exec";
         private static readonly string REGISTRY_PATH = @"SOFTWARE\ABCExporterPlugin";
 
         public static bool IsActivated { get; private set; } = false;

@@ -113,11 +113,11 @@ namespace Grasshopper.Kernel.Attributes
 
         internal void RenderObjects(GH_Canvas canvas, Graphics graphics) => Render(canvas, graphics, GH_CanvasChannel.Objects);
 
-        /// <summary>A box at the pivot, 100 wide and 20 high for each row of parameters.</summary>
+        /// <summary>A box at the pivot, 100 wide and 20 high for each row of parameters, two rows at least.</summary>
         protected virtual void Layout()
         {
             int rows = Owner is GH_Component c ? Math.Max(c.Params.Input.Count, c.Params.Output.Count) : 1;
-            Bounds = new RectangleF(Pivot.X, Pivot.Y, 100, 20 * Math.Max(1, rows));
+            Bounds = new RectangleF(Pivot.X, Pivot.Y, 100, 20 * Math.Max(2, rows));
         }
 
         /// <summary>The box, red while the component carries an error, with its icon, name and message.</summary>
@@ -133,7 +133,7 @@ namespace Grasshopper.Kernel.Attributes
             string label = Owner is GH_NumberSlider slider ? $"{Owner.Name} = {slider.Slider.Value}" : Owner.Name;
             using (var font = new Font(FontFamily.GenericSansSerif, 7f))
             {
-                graphics.DrawString(label, font, Brushes.Black, new RectangleF(Bounds.X + 4, Bounds.Y + 30, Bounds.Width - 8, 30));
+                graphics.DrawString(label, font, Brushes.Black, new RectangleF(Bounds.X + 30, Bounds.Y + 4, Bounds.Width - 32, 36));
                 if (!string.IsNullOrEmpty(component?.Message))
                     graphics.DrawString(component.Message, font, Brushes.Black, Bounds.X, Bounds.Bottom + 2);
             }
