@@ -123,7 +123,7 @@ namespace Grasshopper.Kernel
         public void AddSource(GH_Param source) => Sources.Add(source);
 
         internal GH_DocumentObject Owner { get; }
-        internal List<object> VolatileData { get; } = new List<object>();
+        public List<object> VolatileData { get; } = new List<object>();
 
         /// <summary>What the sources output, or the default when there is no source.</summary>
         internal List<object> CollectData()
