@@ -116,7 +116,7 @@ namespace Grasshopper.Kernel
             Owner = owner ?? this;
         }
 
-        public GH_ParamAccess Access { get; }
+        internal GH_ParamAccess Access { get; }
         public bool Optional { get; set; }
         public List<GH_Param> Sources { get; } = new List<GH_Param>();
 
