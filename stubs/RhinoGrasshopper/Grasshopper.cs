@@ -210,8 +210,8 @@ namespace Grasshopper.Kernel
             _messages.Clear();
             foreach (var output in Params.Output) output.VolatileData.Clear();
             var inputs = Params.Input.Select(p => p.CollectData()).ToList();
-            int iterations = Params.Input.Select((p, i) => p.Access == GH_ParamAccess.item ? inputs[i].Count : 1).DefaultIfEmpty(1).Max();
-            for (int i = 0; i < Math.Max(1, iterations); i++) SolveInstance(new DataAccess(this, inputs, i));
+            int iterations = Params.Input.Select((p, i) => p.Access == GH_ParamAccess.item ? inputs[i].Count : 1).Concat(new[] { 1 }).Max();
+            for (int i = 0; i < iterations; i++) SolveInstance(new DataAccess(this, inputs, i));
         }
 
         public class GH_InputParamManager : GH_ParamManager
