@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -35,13 +36,17 @@ namespace MotionExporter.Tests
             Environment.SetEnvironmentVariable("ABC_EXPORTER_LICENSE_URL", $"http://127.0.0.1:{port}/");
         }
 
-        /// <summary>Runs the body on a UI thread of its own, as the editor's would be.</summary>
+        /// <summary>
+        /// Runs the body on a UI thread of its own, as the editor's would be. What is posted back to
+        /// that thread, such as an await's continuation, runs there while PumpUntil waits.
+        /// </summary>
         internal static void OnUiThread(Action body)
         {
             Exception failure = null;
             var thread = new Thread(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(new UiContext());
                 try { body(); }
                 catch (Exception e) { failure = e; }
             });
@@ -54,11 +59,19 @@ namespace MotionExporter.Tests
         internal static void PumpUntil(Func<bool> done)
         {
             var watch = Stopwatch.StartNew();
+            var posted = ((UiContext)SynchronizationContext.Current).Posted;
             while (!done() && watch.Elapsed < TimeSpan.FromSeconds(20))
             {
                 Application.DoEvents();
-                Thread.Sleep(10);
+                if (posted.TryTake(out var work, 10)) work();
             }
+        }
+
+        private sealed class UiContext : SynchronizationContext
+        {
+            internal readonly BlockingCollection<Action> Posted = new BlockingCollection<Action>();
+
+            public override void Post(SendOrPostCallback callback, object state) => Posted.Add(() => callback(state));
         }
     }
 }
