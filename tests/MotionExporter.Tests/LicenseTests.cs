@@ -39,10 +39,12 @@ namespace MotionExporter.Tests
                 activate.PerformClick();
                 Assert.Equal("Please enter a key!", message.Text);
 
+                bool disabled = false;
+                activate.EnabledChanged += (s, e) => disabled |= !activate.Enabled;
                 key.Text = "ABCD-1234";
                 activate.PerformClick();
-                Assert.False(activate.Enabled);
                 Setup.PumpUntil(() => activate.Enabled);
+                Assert.True(disabled);
                 Assert.Equal("Invalid Key or Key is already bound to another PC.", message.Text);
                 Assert.True(activate.Enabled);
             }
