@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -56,6 +57,11 @@ public static class AbcExporter
             }
             objNames[oi] = oi < data.Objects.Count
                 ? SanitizeName(data.Objects[oi].Name) : $"object_{oi:D3}";
+            // Sibling transforms must have unique names, so a name already taken gets a number:
+            // "Box A" and "Box.A" become "Box_A" and "Box_A_1".
+            string baseName = objNames[oi];
+            for (int n = 1; Array.IndexOf(objNames, objNames[oi], 0, oi) >= 0; n++)
+                objNames[oi] = $"{baseName}_{n}";
         }
 
         var builder = new OgawaBuilder();
@@ -64,7 +70,7 @@ public static class AbcExporter
         // Indexed metadata
         double fpt = dt > 1e-6 ? 1.0 / dt : 24.0;
         string indexedMeta =
-            $"FramesPerTimeUnit={fpt:F6};" +
+            $"FramesPerTimeUnit={fpt.ToString("F6", CultureInfo.InvariantCulture)};" +
             $"_ai_AlembicVersion=Alembic 1.8.3 (built May  9 2023 12:37:10);" +
             $"_ai_Application=D5MotionExporter;" +
             $"_ai_DateWritten={DateTime.Now:ddd MMM dd HH:mm:ss yyyy};" +
@@ -185,15 +191,9 @@ public static class AbcExporter
         List<CompactMeshData> frames, int numFrames, bool yUp, out int selfBndsGrp)
     {
         var first = frames.FirstOrDefault(m => m != null && m.HasVertices);
-        // An object with no vertices in any frame becomes an object with an empty property
-        // compound. The empty selfBnds group resolves to a null group reference in the file.
-        if (first == null)
-        {
-            int emptyCompound = b.AddStream(MakeCompoundHeader([]));
-            int tok13_ = b.AddGroup([emptyCompound], [false]);
-            selfBndsGrp = b.AddGroup([], []);
-            return b.AddGroup([tok13_], [true]);
-        }
+        // An object with no vertices in any frame is written as a polymesh with no points, faces or
+        // normals, so it has the same .geom compound and header as the polymesh its parent lists.
+        if (first == null) first = new CompactMeshData();
 
         double meshMinX = 1e30, meshMinY = 1e30, meshMinZ = 1e30;
         double meshMaxX = -1e30, meshMaxY = -1e30, meshMaxZ = -1e30;
@@ -497,9 +497,9 @@ public static class AbcExporter
 
     /// <summary>
     /// Two samplings are written, each as max-samples, time-per-cycle, sample count, start time.
-    /// The first is the identity sampling (cycle 1.0, start 0); the second uses cycle dt, so index
-    /// 1 in the property headers selects the frame rate. Example: 24 fps gives dt of about
-    /// 0.041667.
+    /// The first is the identity sampling (cycle 1.0, start 0); the second uses cycle dt and holds
+    /// up to numFrames samples, so index 1 in the property headers selects the frame rate.
+    /// Example: 24 fps gives dt of about 0.041667.
     /// </summary>
     private static byte[] BuildTimeSamplingStream(int numFrames, double dt)
     {
@@ -509,7 +509,7 @@ public static class AbcExporter
         bw.Write(1.0);
         bw.Write(1u);
         bw.Write(0.0);
-        bw.Write(1u);
+        bw.Write((uint)numFrames);
         bw.Write(dt);
         bw.Write(1u);
         bw.Write(0.0);
@@ -552,7 +552,8 @@ public static class AbcExporter
         if (string.IsNullOrEmpty(name)) return "object";
         var sb = new StringBuilder();
         // Anything other than a letter, digit or underscore becomes an underscore, so "Box 1.a"
-        // becomes "Box_1_a". Different names can map to the same result.
+        // becomes "Box_1_a". Different names can map to the same result, which the caller makes
+        // unique.
         foreach (char c in name) sb.Append(char.IsLetterOrDigit(c) || c == '_' ? c : '_');
         return sb.ToString();
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -64,10 +65,10 @@ namespace MotionExporter.Tests
         private static ulong FirstPoints(Ogawa file, ulong[] root, int obj) => file.Child(root[2], 1, obj, 1, 0, 0, 1, 0);
 
         [Fact]
-        public void Objects_without_names_or_missing_from_a_frame_keep_default_names_and_their_first_points()
+        public void Objects_without_names_or_missing_from_frames_keep_default_names_their_first_points_and_a_mesh()
         {
             var data = new AnimationData(24);
-            data.StoreCompactFrame(0, new List<Mesh> { Quad(0), Triangle(0) }, false);
+            data.StoreCompactFrame(0, new List<Mesh> { Quad(0), Triangle(0), new Mesh() }, false);
             data.StoreCompactFrame(1, new List<Mesh> { Quad(1) }, false);
             string path = TempPath("gap.abc");
 
@@ -75,10 +76,48 @@ namespace MotionExporter.Tests
 
             var file = new Ogawa(path);
             var root = file.Children(file.Root);
-            Assert.Equal(new[] { "object_000", "object_001" }, file.Names(file.Child(root[2], 1, 3)));
+            Assert.Equal(new[] { "object_000", "object_001", "object_002" }, file.Names(file.Child(root[2], 1, 4)));
             var triangle = file.Child(root[2], 1, 2, 1, 0, 0, 1);
             Assert.Equal(file.Floats(file.Child(triangle, 0)), file.Floats(file.Child(triangle, 2)));
             Assert.Equal(new float[] { 0, 0, 2, 1, 0, 2, 0, 1, 3 }, file.Floats(file.Child(triangle, 2)));
+            var empty = file.Child(root[2], 1, 3, 1);
+            Assert.Equal(2, file.Children(empty).Length);
+            Assert.Empty(file.Floats(file.Child(empty, 0, 0, 1, 0)));
+        }
+
+        [Fact]
+        public void Objects_whose_names_clash_get_unique_names()
+        {
+            var data = new AnimationData(24);
+            data.RecordObject("obj_000", "Box A");
+            data.RecordObject("obj_001", "Box.A");
+            data.StoreCompactFrame(0, new List<Mesh> { Quad(0), Triangle(0) }, true);
+            string path = TempPath("clash.abc");
+
+            AbcExporter.Export(data, path);
+
+            var file = new Ogawa(path);
+            Assert.Equal(new[] { "Box_A", "Box_A_1" }, file.Names(file.Child(file.Children(file.Root)[2], 1, 3)));
+        }
+
+        [Fact]
+        public void Time_sampling_holds_the_frame_rate_and_frame_count_in_any_locale()
+        {
+            var data = new AnimationData(25);
+            for (int frame = 0; frame < 3; frame++)
+                data.StoreCompactFrame(frame, new List<Mesh> { Quad(frame) }, true);
+            string path = TempPath("time.abc");
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { AbcExporter.Export(data, path); }
+            finally { CultureInfo.CurrentCulture = culture; }
+
+            var file = new Ogawa(path);
+            var root = file.Children(file.Root);
+            Assert.StartsWith("FramesPerTimeUnit=25.000000;", Encoding.UTF8.GetString(file.Stream(root[3])));
+            var sampling = file.Stream(root[4]);
+            Assert.Equal(3u, BitConverter.ToUInt32(sampling, 24));
+            Assert.Equal(1 / 25.0, BitConverter.ToDouble(sampling, 28));
         }
 
         [Fact]
