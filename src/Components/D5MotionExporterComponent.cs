@@ -237,9 +237,10 @@ namespace MotionExporter.Components
             DA.GetData(3, ref inPath);
             DA.GetData(4, ref inRaw);
 
-            // FPS of zero or less falls back to 24.
+            // FPS of zero or less falls back to 24. The data keeps its rate while the background
+            // export reads it.
             if (inFps <= 0) inFps = 24;
-            _animData.Fps = inFps;
+            if (!_isExporting) _animData.Fps = inFps;
             _pendingPath = inPath;
             _pendingFps  = inFps;
 
@@ -423,22 +424,23 @@ namespace MotionExporter.Components
                 return;
             }
 
-            // An existing directory, or a path with no extension, is treated as a folder. The file
-            // is then named after the base object name, e.g. "C:\out" becomes "C:\out\Object".
-            if (Directory.Exists(targetPath) || string.IsNullOrEmpty(Path.GetExtension(targetPath)))
-            {
-                Directory.CreateDirectory(targetPath);
-                targetPath = Path.Combine(targetPath, SanitizeFileName(_baseObjectName));
-            }
-
-            // A trailing .abc, .json or .csv is stripped so ".abc" can be appended once. For
-            // example, "anim.json" becomes "anim" and then "anim.abc".
-            foreach (var ext in new[] { ".abc", ".json", ".csv" })
-                if (targetPath.EndsWith(ext, StringComparison.OrdinalIgnoreCase))
-                    targetPath = targetPath.Substring(0, targetPath.Length - ext.Length);
-
             try
             {
+                // An existing directory, such as the folder picked in the dialog, gets a file named
+                // after the base object name, e.g. "C:\out" becomes "C:\out\Object". Any other
+                // path is the base file path, e.g. "C:\Projects\box_anim".
+                if (Directory.Exists(targetPath))
+                {
+                    Directory.CreateDirectory(targetPath);
+                    targetPath = Path.Combine(targetPath, SanitizeFileName(_baseObjectName));
+                }
+
+                // A trailing .abc, .json or .csv is stripped so ".abc" can be appended once. For
+                // example, "anim.json" becomes "anim" and then "anim.abc".
+                foreach (var ext in new[] { ".abc", ".json", ".csv" })
+                    if (targetPath.EndsWith(ext, StringComparison.OrdinalIgnoreCase))
+                        targetPath = targetPath.Substring(0, targetPath.Length - ext.Length);
+
                 string abcPath = targetPath + ".abc";
 
                 _isExporting = true;
@@ -448,16 +450,19 @@ namespace MotionExporter.Components
                 // _isExporting blocks Run, Reset and recording until the finally block clears it.
                 System.Threading.Tasks.Task.Run(() =>
                 {
+                    string status = "";
                     try
                     {
                         // This Progress is created on a pool thread, so its callback does not run
                         // on the UI thread. Message and canvas updates are therefore marshalled
-                        // with InvokeOnUiThread.
+                        // with InvokeOnUiThread, and one that arrives after the export has ended
+                        // is dropped.
                         var progress = new System.Progress<int>(p =>
                         {
                             _exportProgress = p;
                             Rhino.RhinoApp.InvokeOnUiThread(new Action(() =>
                             {
+                                if (!_isExporting) return;
                                 this.Message = $"Exporting {p}%";
                                 _lastStatus = $"Exporting {p}%";
                                 System.Windows.Forms.Control canvas = Grasshopper.Instances.ActiveCanvas as System.Windows.Forms.Control;
@@ -469,15 +474,15 @@ namespace MotionExporter.Components
                         // The Folder output carries the full .abc file path once an export
                         // succeeds.
                         _lastJsonPath = abcPath;
-                        _lastStatus = $"✔ Exported {Path.GetFileNameWithoutExtension(abcPath)}.abc " +
-                                      $"({totalFrames} frames, {_animData.Objects.Count} objects)\n" +
-                                      $"  Path: {abcPath}\n" +
-                                      $"  → D5 Render: Import → Animated Mesh → select {Path.GetFileNameWithoutExtension(abcPath)}.abc";
+                        status = $"✔ Exported {Path.GetFileNameWithoutExtension(abcPath)}.abc " +
+                                 $"({totalFrames} frames, {_animData.Objects.Count} objects)\n" +
+                                 $"  Path: {abcPath}\n" +
+                                 $"  → D5 Render: Import → Animated Mesh → select {Path.GetFileNameWithoutExtension(abcPath)}.abc";
                     }
                     catch (Exception ex)
                     {
-                        _lastStatus = $"⚠ {totalFrames} frames captured, {meshFrames} mesh frames — " +
-                                      $"error: {ex.Message}";
+                        status = $"⚠ {totalFrames} frames captured, {meshFrames} mesh frames — " +
+                                 $"error: {ex.Message}";
                     }
                     finally
                     {
@@ -486,6 +491,7 @@ namespace MotionExporter.Components
                         _isExporting = false;
                         Rhino.RhinoApp.InvokeOnUiThread(new Action(() =>
                         {
+                            _lastStatus = status;
                             this.Message = "";
                             ExpireSolution(true);
                         }));
@@ -654,8 +660,8 @@ namespace MotionExporter.Components
                 {
                     const string b64 =
                         "iVBORw0KGgoAAAANSUhEUgAAABgAAAAYCAYAAADgdz34AAAGj0lEQVR4nL1VbVBU1xl+z7lnd++9i7BAhAGJig0CUkNsRKqNrqjLqksIqZI4nX6OKdWplYnTNCaaoG1ME00zaaYhjc10Jk4zzQTrEEPCqkSyoCkjuwK1UYkETLcQYDd87sfde+85p3PZhdG0mcmvvn/uuWfOed6v5z0PwJesurpaAABsrBECsDtc1fby+z/Z6KrypGZ/Y81t5+rqZs59LauLH567sMn5gPO+Ta4PVq0r5xu2VPF3mpr5gUPPqGsdrhPWjJzlXwoIfRUuMoCvXr2KGhoaqLGxfnOVXdPUJzgHJ3AAVVO5LElw7Egdnz//Djxw0w/vuc/oHZc63/B6rxxTp4d6jXt2u514PB4Dg9/mYHZR7qpeFVXC+3XGHjS2qa5ThDGjjBKrLKPfPLUfUpKTwUQIFYgg9N/0w/tnzkb+fsn7urf9wosAymf/M4OSNfZ7TKK8DyP8fco5orrGOQDDGAsYC6BpKsiSRI/UPSnYUlJA0zTgnPMkq5UyxsiN/pvwYXv7RE/3P+onwuN/8LW3DyewZzIhqWnpvphGceCLICRZZYoFAXMAARgfQwBXAaCEEJOFMcYThhFCKBQOE1EUeVHhUjo5MZH8+XDgSTYMKwBga6KXMw5wUWEBPnTgMVq29jvAKMfhcAQwoDHZKv5WtuAu0WI5ZjKb3EYfrFYrlmWJybJMjQw+6etjL9f/CfuHhvCuR35M09JSLQZoTU2N0fgZI5qu8wVZWcLeXT+FG45+3uRuwb7LXX06pjmmnPygHPx3ivrFYG9nz7XT315ZHGhtbVutU11SYlH2/plzpCAvj/1i104hqqg1uq5LBujx48e12RYQhACpsRjEVBWW5C6Gx/ftgd4b/eT5g78MTxVULPbnli8p6Hq180T9C0V/5MI4tqYHBWBjVFfnZWdkTvuHh8lahwv97a8njqSl2u4yUB2uqh+pK4vf9Bw+rMd5jxBgjEFRFIgqMSjMzweLxYKUyDQfn1btnbnf2z1R+8H8nBKHnIHDi2xmNLjtuxUNHCHRDMRWVJi/7OnDz84bHQkG7eUVb8dUPd0Ar6zckU0MShpc5ZwDMhwhBFElGqcBRxyp04xGp2U/S39odNXT/oXL+5pTzx/b0XL2w0cELLh1SgcAaJdOAVRd52aCAy3Np73rHZWlU7HQs2Q2AwN8jrs4MdAIgCODrwLlyhiNqpY7+9K+WbNg9xuv3FX/0EA4FFnEgIc5RfkcGFU1FakaktZudNUyYEjg5FdxB7cYYwwwSgwjB0DMoLsuIDldkERT/6KJruaUk0eTpyLhbIvFfI5wCHMOHfE4EceID599r9E3xyKjNPFyxL9WWQaNcmCMx2skJmOTyTyZbVKactvrRuinPolKyW/aN6372Oe9UqnGlDxO2WJd1yOiKJoiSjTT7nR1ZyTLR/v7+zE2gCmlIEkSiKII7R91wO/rXwVCBMCSFEubZ24pvf76a8kvbxr7zOsZH+HSv8anlaXvNjb/YGhwEI1NTirXP73Rc/TIoVhGZkam52zTw5JFGli2bBn3+XwaIYQwqyxjX3cPeNouQmZmBuzYVqXv9/rEtCuNoxb3c5HxSNi0s/aJ3tUlK8Y9bRdWaZpmwQJmwBjBWGClJd+yEJP5J5MTkxeNSrlPn3zLffpkvEShcBi/1XCKjgaDyOnYgIoKCzhCOO/BbQ80NJ5qXLBnz96pm/6h1ZnpKY+mp9rAUbYOsIDn3kw9kb2iKNxorFHtmpoa0+ywkctd3d1JSUn31P78Z0AEQR8NBLHZbE51btjwVMXmzdck0XJv4J0mMjkxycOhEI9Eo8ZTNEMGgQhG9nxkdJScO+9BU1NTlwzQrKysmad/pvGtra3k4K+f/+GihQsPVGx1LllRbGgJ1xUlRkwmE1jMZnj7VCNbmJODS0vuhelQyJgVnpSURCPRKGm72AHnzrde8HovHx4auNaSkIA5TSBlZWU6APz5IsDJj69f21taUvJopWtLWt6SxaBqmkYZIwgAczCYxbhVlinjjHR0XiZNze5eX1fPM33/9P7lFn25TXDmZG9u0MTUO9eUOV/Z9/gB7bznAv98aJg/98JLzOiT3z/IG99t5jt3144sX7nmMQCQExRHCen8b8G5dW2324U2j0c3QrBl5N5dXFx0sGKrc3soFEY2mw0CgcD0mZbW13wfdfwOIDJsBLV9+3ZhVm6/rmFDX2d/cpbevXm98/4r923c4p4VeyOqxJmvFPv/m/0HssAhIGUuw8gAAAAASUVORK5CYII=";
-                    using (var ms = new MemoryStream(Convert.FromBase64String(b64)))
-                        _icon = new Bitmap(ms);
+                    // GDI+ reads the stream for as long as the bitmap lives, so it stays open.
+                    _icon = new Bitmap(new MemoryStream(Convert.FromBase64String(b64)));
                 }
                 return _icon;
             }
