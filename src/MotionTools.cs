@@ -30,7 +30,7 @@ namespace MotionExporter
                 {
                     // The 6-point bold font keeps labels of up to three letters, such as "OBJ",
                     // inside the 24-pixel width.
-                    StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                    using StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                     g.DrawString(label, f, txtBrush, new RectangleF(0, 0, 24, 24), sf);
                 }
             }

@@ -105,7 +105,7 @@ namespace MotionExporter.Components
             using (var font  = new Font("Segoe UI", 6.5f, FontStyle.Bold, GraphicsUnit.Point))
             using (var tBrush = new SolidBrush(Color.White))
             {
-                var fmt = new StringFormat
+                using var fmt = new StringFormat
                 {
                     Alignment     = StringAlignment.Center,
                     LineAlignment = StringAlignment.Center
@@ -154,7 +154,7 @@ namespace MotionExporter.Components
             using (var font  = new Font("Segoe UI", 7.2f, FontStyle.Bold, GraphicsUnit.Point))
             using (var tb    = new SolidBrush(Color.White))
             {
-                var fmt = new StringFormat
+                using var fmt = new StringFormat
                 {
                     Alignment     = StringAlignment.Center,
                     LineAlignment = StringAlignment.Center

@@ -130,10 +130,8 @@ namespace MotionExporter.Components
                 // The icon is decoded once, on first request, and then cached.
                 if (_icon == null)
                 {
-                    using (var stream = new MemoryStream(Convert.FromBase64String(IconBase64)))
-                    {
-                        _icon = new Bitmap(stream);
-                    }
+                    // GDI+ reads the stream for as long as the bitmap lives, so it stays open.
+                    _icon = new Bitmap(new MemoryStream(Convert.FromBase64String(IconBase64)));
                 }
                 return _icon;
             }
