@@ -9,7 +9,6 @@ namespace MotionExporter.Core
 {
 public static class AbcExporter
 {
-    private const ulong STREAM_BIT     = 0x8000000000000000UL;
     private const uint  PT_COMPOUND    = 0;
     private const uint  PT_SCALAR      = 1;
     private const uint  PT_ARRAY       = 2;
@@ -75,7 +74,7 @@ public static class AbcExporter
             $"_ai_Application=D5MotionExporter;" +
             $"_ai_DateWritten={DateTime.Now:ddd MMM dd HH:mm:ss yyyy};" +
             $"_ai_Description=D5MotionExporter";
-        int tok0 = builder.AddStream(Encoding.UTF8.GetBytes(indexedMeta));
+        int tokIndexedMeta = builder.AddStream(Encoding.UTF8.GetBytes(indexedMeta));
 
         var objGroupIdxs = new List<int>();
         var objIsGroups = new List<bool>();
@@ -90,19 +89,18 @@ public static class AbcExporter
             // Progress reaches only 90 during object building; the remaining range is left for
             // writing.
             progress?.Report((int)((float)oi / numObjs * 90));
-            string onm = objNames[oi];
+            string objName = objNames[oi];
 
             // PolyMesh + Shape
-            string screenShapeName = onm + "Shape";
-            int meshSelfBnds;
-            int meshGrp = BuildPolyMeshObjectGroup(builder, metaMap, screenShapeName, objFrames[oi],
-                numFrames, yUp, out meshSelfBnds);
+            string shapeName = objName + "Shape";
+            int meshGrp = BuildPolyMeshObjectGroup(builder, metaMap, shapeName, objFrames[oi],
+                numFrames, yUp, out int meshSelfBnds);
 
             // Inner Xform (Transform + Shape)
-            int   xformGrp = BuildXformObjectGroup(builder, metaMap, onm, meshGrp, screenShapeName,
+            int   xformGrp = BuildXformObjectGroup(builder, metaMap, objName, meshGrp, shapeName,
                 numFrames, meshSelfBnds);
             childXformIdxs.Add(xformGrp);
-            childXformNames.Add(onm);
+            childXformNames.Add(objName);
             childXformMetas.Add(metaXform);
         }
 
@@ -160,26 +158,22 @@ public static class AbcExporter
         uint metaRootXform = metaMap.GetIndex("schema=AbcGeom_Xform_v3;schemaObjTitle=AbcGeom_Xform_v3:.xform");
         // The top object header names only the archive's root wrapper transform; all per-object
         // transforms hang beneath it.
-        int tok15 = builder.AddStream(BuildObjectHeaderStream(new[] { archiveName }, new[] { metaRootXform }));
-        rootChildGrps.Add(tok15); rootChildIsGroups.Add(false);
+        int tokRootHdr = builder.AddStream(BuildObjectHeaderStream(new[] { archiveName }, new[] { metaRootXform }));
+        rootChildGrps.Add(tokRootHdr); rootChildIsGroups.Add(false);
 
         int rootGrpIdx = builder.AddGroup(rootChildGrps.ToArray(), rootChildIsGroups.ToArray());
         // ── Time sampling ──────────────────────────────────────────────────────
-        var tsBytes = BuildTimeSamplingStream(numFrames, dt);
-        int tok18 = builder.AddStream(tsBytes);
+        int tokTimeSampling = builder.AddStream(BuildTimeSamplingStream(numFrames, dt));
 
         // ── Alembic version, API version, archive metadata ───────────────────
-        int tok8  = builder.AddStream(new byte[4]);                          // Alembic lib version = 0
-        int tok9  = builder.AddStream(BitConverter.GetBytes((int)10708));    // API version
-        byte[] archiveMeta = metaMap.Serialize();
-        // The metadata table is never empty here, because several metadata strings are always
-        // registered before this point.
-        int tok10 = builder.AddStream(archiveMeta.Length > 0 ? archiveMeta : new byte[0]);
+        int tokLibVersion = builder.AddStream(new byte[4]);                     // Alembic lib version = 0
+        int tokApiVersion = builder.AddStream(BitConverter.GetBytes(10708));   // API version
+        int tokMetaTable = builder.AddStream(metaMap.Serialize());
 
         // The order of root children is positional in the archive format: versions, top object,
         // indexed metadata, time samplings, metadata table. Reordering breaks readers.
         builder.SetRootChildren(
-            [tok8, tok9, rootGrpIdx, tok0, tok18, tok10],
+            [tokLibVersion, tokApiVersion, rootGrpIdx, tokIndexedMeta, tokTimeSampling, tokMetaTable],
             [false, false, true,     false,false,  false]);
 
         builder.WriteToFile(filePath);
@@ -244,9 +238,9 @@ public static class AbcExporter
         // .geom
         int tokMeshType = b.AddStream(WithKey([1]));
         int tokMTGrp    = b.AddGroup([tokMeshType]);
-        var geomProps = new[] { new PropDef("meshtype", PT_SCALAR, 0, 1, 0, 1, 0, 0) };
-        int tok13       = b.AddStream(MakeCompoundHeader(geomProps));
-        int geomGrp     = b.AddGroup([tokMTGrp, tok13], [true, false]);
+        var geomProps = new[] { new PropDef("meshtype", PT_SCALAR, POD_BOOLEAN, 1, 0, 1, 0, 0) };
+        int tokGeomHdr  = b.AddStream(MakeCompoundHeader(geomProps));
+        int geomGrp     = b.AddGroup([tokMTGrp, tokGeomHdr], [true, false]);
 
         // .userProperties compound group (empty)
         int userPropsGrp = b.AddGroup([], []);
@@ -294,22 +288,22 @@ public static class AbcExporter
             allProps.Add(new PropDef("uv", PT_ARRAY, POD_FLOAT32, 2, 1, (uint)numFrames, 0u,0u, metaUV));
             allKids.Add(uvSampledGrp); allIsGrp.Add(true);
         }
-        int tok13_2 = b.AddStream(MakeCompoundHeader(allProps.ToArray()));
-        allKids.Add(tok13_2); allIsGrp.Add(false);
+        int tokPropsHdr = b.AddStream(MakeCompoundHeader(allProps.ToArray()));
+        allKids.Add(tokPropsHdr); allIsGrp.Add(false);
         int propsGrp = b.AddGroup(allKids.ToArray(), allIsGrp.ToArray());
 
         // PolyMesh object
-        uint metaFull2 = metaMap.GetIndex("schema=AbcGeom_PolyMesh_v1;schemaBaseType=AbcGeom_GeomBase_v1");
+        uint metaPolyMesh = metaMap.GetIndex("schema=AbcGeom_PolyMesh_v1;schemaBaseType=AbcGeom_GeomBase_v1");
         var polyObjProps = new[]
         {
-            new PropDef(".geom", PT_COMPOUND, 0, 0, 0, 0, 0u,0u, metaFull2),
+            new PropDef(".geom", PT_COMPOUND, 0, 0, 0, 0, 0u,0u, metaPolyMesh),
         };
-        int tok11     = b.AddStream(MakeCompoundHeader(polyObjProps));
-        int polyMeshObjGrp = b.AddGroup([propsGrp, tok11], [true, false]);
+        int tokPolyMeshHdr = b.AddStream(MakeCompoundHeader(polyObjProps));
+        int polyMeshObjGrp = b.AddGroup([propsGrp, tokPolyMeshHdr], [true, false]);
 
         // Object header (PolyMesh has no children)
-        int tok12 = b.AddStream(BuildObjectHeaderStream(null, null));
-        return b.AddGroup([polyMeshObjGrp, tok12], [true, false]);
+        int tokObjHdr = b.AddStream(BuildObjectHeaderStream(null, null));
+        return b.AddGroup([polyMeshObjGrp, tokObjHdr], [true, false]);
     }
 
     // ── Xform object group ─────────────────────────────────────────────────────
@@ -319,93 +313,93 @@ public static class AbcExporter
         int childMeshGrpIdx, string childMeshName, int numFrames, int childBndsGrpIdx)
     {
         int tokInherits = b.AddStream(WithKey([1]));                // inherits=true
-        int tok14 = b.AddGroup([tokInherits]);
+        int inheritsGrp = b.AddGroup([tokInherits]);
         // The single ops byte encodes one matrix operation, which is why .vals carries 16 doubles.
-        int tok15 = b.AddStream(WithKey([0x30]));                   // ops: matrix
-        int tok16 = b.AddGroup([tok15]);
+        int tokOps = b.AddStream(WithKey([0x30]));                  // ops: matrix
+        int opsGrp = b.AddGroup([tokOps]);
 
         // Identity 4×4
         var ident = new byte[128];
         // Diagonal cells of a 4x4 double matrix sit at byte offsets (i*4+i)*8: 0, 40, 80 and 120.
         for (int i = 0; i < 4; i++) Array.Copy(BitConverter.GetBytes(1.0), 0, ident, (i*4+i)*8, 8);
-        int tok17     = b.AddStream(WithKey(ident));
-        int tok17group= b.AddGroup([tok17]);
+        int tokVals = b.AddStream(WithKey(ident));
+        int valsGrp = b.AddGroup([tokVals]);
 
         var props = new[]
         {
-            new PropDef(".inherits",  PT_SCALAR, 0,           1, 1, 1, 0u,0u, 0),
-            new PropDef(".ops",       PT_SCALAR, 1,           1, 0, 1, 0u,0u, 0),
+            new PropDef(".inherits",  PT_SCALAR, POD_BOOLEAN, 1, 1, 1, 0u,0u, 0),
+            new PropDef(".ops",       PT_SCALAR, POD_UINT8,   1, 0, 1, 0u,0u, 0),
             new PropDef(".vals",      PT_SCALAR, POD_FLOAT64, 16, 1, 1, 0u,0u, 0),
         };
-        int tok13    = b.AddStream(MakeCompoundHeader(props));
-        int propsGrp = b.AddGroup([tok14, tok16, tok17group, tok13],
+        int tokPropsHdr = b.AddStream(MakeCompoundHeader(props));
+        int propsGrp = b.AddGroup([inheritsGrp, opsGrp, valsGrp, tokPropsHdr],
                                   [true, true, true, false]);
 
         // .xform + .visible
         uint metaXform = metaMap.GetIndex("schema=AbcGeom_Xform_v3;schemaObjTitle=AbcGeom_Xform_v3:.xform");
-        int tok14x    = b.AddStream(WithKey([1]));
-        int tok14group= b.AddGroup([tok14x]);
+        int tokVisible = b.AddStream(WithKey([1]));
+        int visibleGrp = b.AddGroup([tokVisible]);
         var xformProps = new[]
         {
             new PropDef(".xform",   PT_COMPOUND, 0,  0, 0, 0, 0u,0u, metaXform),
-            new PropDef("visible",  PT_SCALAR,   2,  1, 1, 1, 0u,0u, 0),
+            new PropDef("visible",  PT_SCALAR,   POD_INT8, 1, 1, 1, 0u,0u, 0),
         };
-        int tok15x  = b.AddStream(MakeCompoundHeader(xformProps));
-        int xformGrp= b.AddGroup([propsGrp, tok14group, tok15x], [true, true, false]);
+        int tokXformHdr = b.AddStream(MakeCompoundHeader(xformProps));
+        int xformGrp= b.AddGroup([propsGrp, visibleGrp, tokXformHdr], [true, true, false]);
 
         // Object header — points to the child mesh shape
-        uint metaFull = metaMap.GetIndex("schema=AbcGeom_PolyMesh_v1;schemaBaseType=AbcGeom_GeomBase_v1;schemaObjTitle=AbcGeom_PolyMesh_v1:.geom");
-        int tok16x  = b.AddStream(BuildObjectHeaderStream([childMeshName], [metaFull]));
+        uint metaPolyMeshGeom = metaMap.GetIndex("schema=AbcGeom_PolyMesh_v1;schemaBaseType=AbcGeom_GeomBase_v1;schemaObjTitle=AbcGeom_PolyMesh_v1:.geom");
+        int tokObjHdr = b.AddStream(BuildObjectHeaderStream([childMeshName], [metaPolyMeshGeom]));
         // Children follow the group layout: properties group, then child objects, then the object
         // header stream last. The header lists the mesh by the same name given to it.
-        return b.AddGroup([xformGrp, childMeshGrpIdx, tok16x], [true, true, false]);
+        return b.AddGroup([xformGrp, childMeshGrpIdx, tokObjHdr], [true, true, false]);
     }
 
     private static int BuildRootXformObjectGroup(OgawaBuilder b, MetaDataMap metaMap, string xformName,
         int[] childGrpIdxs, string[] childNames, uint[] childMetas)
     {
         int tokInherits = b.AddStream(WithKey([1]));                // inherits=true
-        int tok14 = b.AddGroup([tokInherits]);
-        int tok15 = b.AddStream(WithKey([0x30]));                   // ops: matrix
-        int tok16 = b.AddGroup([tok15]);
+        int inheritsGrp = b.AddGroup([tokInherits]);
+        int tokOps = b.AddStream(WithKey([0x30]));                  // ops: matrix
+        int opsGrp = b.AddGroup([tokOps]);
 
         // Identity 4×4
         var ident = new byte[128];
         for (int i = 0; i < 4; i++) Array.Copy(BitConverter.GetBytes(1.0), 0, ident, (i*4+i)*8, 8);
-        int tok17     = b.AddStream(WithKey(ident));
-        int tok17group= b.AddGroup([tok17]);
+        int tokVals = b.AddStream(WithKey(ident));
+        int valsGrp = b.AddGroup([tokVals]);
 
         var props = new[]
         {
-            new PropDef(".inherits",  PT_SCALAR, 0,           1, 1, 1, 0u,0u, 0),
-            new PropDef(".ops",       PT_SCALAR, 1,           1, 0, 1, 0u,0u, 0),
+            new PropDef(".inherits",  PT_SCALAR, POD_BOOLEAN, 1, 1, 1, 0u,0u, 0),
+            new PropDef(".ops",       PT_SCALAR, POD_UINT8,   1, 0, 1, 0u,0u, 0),
             new PropDef(".vals",      PT_SCALAR, POD_FLOAT64, 16, 1, 1, 0u,0u, 0),
         };
-        int tok13    = b.AddStream(MakeCompoundHeader(props));
-        int propsGrp = b.AddGroup([tok14, tok16, tok17group, tok13],
+        int tokPropsHdr = b.AddStream(MakeCompoundHeader(props));
+        int propsGrp = b.AddGroup([inheritsGrp, opsGrp, valsGrp, tokPropsHdr],
                                   [true, true, true, false]);
 
         // .xform + .visible
         uint metaXform = metaMap.GetIndex("schema=AbcGeom_Xform_v3;schemaObjTitle=AbcGeom_Xform_v3:.xform");
-        int tok14x    = b.AddStream(WithKey([1]));
-        int tok14group= b.AddGroup([tok14x]);
+        int tokVisible = b.AddStream(WithKey([1]));
+        int visibleGrp = b.AddGroup([tokVisible]);
         var xformProps = new[]
         {
             new PropDef(".xform",   PT_COMPOUND, 0,  0, 0, 0, 0u,0u, metaXform),
-            new PropDef("visible",  PT_SCALAR,   2,  1, 1, 1, 0u,0u, 0),
+            new PropDef("visible",  PT_SCALAR,   POD_INT8, 1, 1, 1, 0u,0u, 0),
         };
-        int tok15x  = b.AddStream(MakeCompoundHeader(xformProps));
-        int xformGrp= b.AddGroup([propsGrp, tok14group, tok15x], [true, true, false]);
+        int tokXformHdr = b.AddStream(MakeCompoundHeader(xformProps));
+        int xformGrp= b.AddGroup([propsGrp, visibleGrp, tokXformHdr], [true, true, false]);
 
         // Object header - The root wrapper HAS child Xforms under it!
-        int tok16x  = b.AddStream(BuildObjectHeaderStream(childNames, childMetas));
+        int tokObjHdr = b.AddStream(BuildObjectHeaderStream(childNames, childMetas));
 
         // GroupIDs for children: [xformGrp(isGroup=true), child1, child2, ..., Header(isGroup=false)]
         var grpIds = new List<int> { xformGrp };
         var isGroups = new List<bool> { true };
         grpIds.AddRange(childGrpIdxs);
         for (int i = 0; i < childGrpIdxs.Length; i++) isGroups.Add(true);
-        grpIds.Add(tok16x);
+        grpIds.Add(tokObjHdr);
         isGroups.Add(false);
 
         return b.AddGroup(grpIds.ToArray(), isGroups.ToArray());
@@ -523,15 +517,6 @@ public static class AbcExporter
         if (bytes.Length > 0) bw.Write(bytes);
     }
 
-    private static byte[] LengthPrefixedString(string s)
-    {
-        var bytes = Encoding.UTF8.GetBytes(s ?? "");
-        var result = new byte[4 + bytes.Length];
-        BitConverter.GetBytes((uint)bytes.Length).CopyTo(result, 0);
-        if (bytes.Length > 0) bytes.CopyTo(result, 4);
-        return result;
-    }
-
     private struct PropDef
     {
         public string Name;
@@ -545,7 +530,7 @@ public static class AbcExporter
         }
     }
 
-    private static bool[] AllFalse(int n) { var r = new bool[n]; return r; }
+    private static bool[] AllFalse(int n) => new bool[n];
 
     private static string SanitizeName(string name)
     {
