@@ -26,12 +26,11 @@ namespace MotionExporter.Components
         internal int MaxFrame => _maxFrame;
 
         private string _lastStatus = "Ready.  Connect geometry + slider → press ▶ RUN.";
-        private string _lastJsonPath = "";
+        private string _lastAbcPath = "";
         private string _pendingPath = "";
         private string _dialogPath  = "";
         private string _baseObjectName = "Object";
         private int _pendingFps = 24;
-        private string _lastExportFolder = "";
         private BoundingBox _previewBox = BoundingBox.Empty;
 
         public D5MotionExporterComponent()
@@ -131,7 +130,7 @@ namespace MotionExporter.Components
             }
             // Frame count is the slider span rounded down to whole units, independent of the
             // slider's decimal places. For example, 0 → 60 gives 60, and 2.5 → 5.7 gives 3.
-            int maxFrame = (int)Math.Floor((double)(slider.Slider.Maximum - slider.Slider.Minimum));
+            int maxFrame = (int)Math.Floor(slider.Slider.Maximum - slider.Slider.Minimum);
             if (maxFrame <= 0)
             {
                 _lastStatus = "⚠ Slider range is 0. Set slider Max > Min (e.g. 0 → 60).";
@@ -169,7 +168,7 @@ namespace MotionExporter.Components
             _animData.Clear();
             _currentFrame = 0;
             _maxFrame = maxFrame;
-            _lastJsonPath = "";
+            _lastAbcPath = "";
             _isRunning = true;
 
             // Setting the slider to its minimum triggers the solve that records frame 0.
@@ -185,7 +184,7 @@ namespace MotionExporter.Components
             _isRunning   = false;
             _currentFrame = 0;
             _maxFrame    = 0;
-            _lastJsonPath = "";
+            _lastAbcPath = "";
             _dialogPath  = "";
             _animData.Clear();
             _lastStatus  = "↺ Reset. Ready to record.";
@@ -249,7 +248,7 @@ namespace MotionExporter.Components
             {
                 DA.SetData(0, _lastStatus);
                 DA.SetData(1, CountFrames());
-                DA.SetData(2, _lastJsonPath);
+                DA.SetData(2, _lastAbcPath);
                 return;
             }
 
@@ -258,7 +257,7 @@ namespace MotionExporter.Components
             {
                 DA.SetData(0, _lastStatus);
                 DA.SetData(1, CountFrames());
-                DA.SetData(2, _lastJsonPath);
+                DA.SetData(2, _lastAbcPath);
                 return;
             }
 
@@ -279,7 +278,7 @@ namespace MotionExporter.Components
                     : "Object";
             }
 
-            // ----- 1. Aggregate by D5_MatID -----
+            // ----- Aggregate by D5_MatID -----
             var matGroups = new Dictionary<string, Mesh>();
             var individuals = new List<Tuple<string, string, Mesh>>(); // (Uuid, Name, Mesh)
 
@@ -322,7 +321,7 @@ namespace MotionExporter.Components
                 }
             }
 
-            // ----- 2. Merge and Record all compacted pieces -----
+            // ----- Merge and Record all compacted pieces -----
             var sortedKeys = new List<string>(matGroups.Keys);
             sortedKeys.Sort();
             foreach (var k in sortedKeys)
@@ -345,8 +344,7 @@ namespace MotionExporter.Components
                 if (!valid)
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Frame {_currentFrame}: {reason}");
 
-                bool detectDefaults = true;
-                _animData.StoreCompactFrame(_currentFrame, outMeshes, detectDefaults);
+                _animData.StoreCompactFrame(_currentFrame, outMeshes, yUp: true);
 
                 // Compute preview bounding box of all meshes in this frame
                 BoundingBox combinedBox = BoundingBox.Empty;
@@ -377,16 +375,13 @@ namespace MotionExporter.Components
                     // Each solve records exactly one frame. The next slider step is deferred 80 ms
                     // through the document scheduler so it runs after this solve ends, and that
                     // triggers the next capture.
-                    doc.ScheduleSolution(80, delegate (GH_Document d)
-                    {
-                        AdvanceSliderCallback(d);
-                    });
+                    doc.ScheduleSolution(80, AdvanceSliderCallback);
                 }
             }
 
             DA.SetData(0, _lastStatus);
             DA.SetData(1, CountFrames());
-            DA.SetData(2, _lastJsonPath);
+            DA.SetData(2, _lastAbcPath);
         }
 
         // ── Callback — invoked by GH scheduler ───────────────────────────────
@@ -431,7 +426,6 @@ namespace MotionExporter.Components
                 // path is the base file path, e.g. "C:\Projects\box_anim".
                 if (Directory.Exists(targetPath))
                 {
-                    Directory.CreateDirectory(targetPath);
                     targetPath = Path.Combine(targetPath, SanitizeFileName(_baseObjectName));
                 }
 
@@ -465,15 +459,14 @@ namespace MotionExporter.Components
                                 if (!_isExporting) return;
                                 this.Message = $"Exporting {p}%";
                                 _lastStatus = $"Exporting {p}%";
-                                System.Windows.Forms.Control canvas = Grasshopper.Instances.ActiveCanvas as System.Windows.Forms.Control;
-                                if (canvas != null) canvas.Refresh();
+                                Grasshopper.Instances.ActiveCanvas?.Refresh();
                             }));
                         });
 
                         MotionExporter.Core.AbcExporter.Export(_animData, abcPath, true, progress);
                         // The Folder output carries the full .abc file path once an export
                         // succeeds.
-                        _lastJsonPath = abcPath;
+                        _lastAbcPath = abcPath;
                         status = $"✔ Exported {Path.GetFileNameWithoutExtension(abcPath)}.abc " +
                                  $"({totalFrames} frames, {_animData.Objects.Count} objects)\n" +
                                  $"  Path: {abcPath}\n" +
@@ -521,12 +514,10 @@ namespace MotionExporter.Components
         private static Mesh GooToMesh(IGH_GeometricGoo goo)
         {
             if (goo == null) return null;
-            Mesh mesh = null;
             // The mesh is duplicated so the stored frame does not share the upstream component's
             // instance.
-            if (goo.CastTo<Mesh>(out mesh) && mesh != null) return mesh.DuplicateMesh();
-            Brep brep = null;
-            if (goo.CastTo<Brep>(out brep) && brep != null)
+            if (goo.CastTo(out Mesh mesh) && mesh != null) return mesh.DuplicateMesh();
+            if (goo.CastTo(out Brep brep) && brep != null)
             {
                 // Breps are meshed face by face with fast render settings, and the pieces are
                 // joined and compacted into one mesh.
@@ -539,13 +530,11 @@ namespace MotionExporter.Components
                     return m;
                 }
             }
-            Surface surf = null;
-            if (goo.CastTo<Surface>(out surf) && surf != null)
+            if (goo.CastTo(out Surface surf) && surf != null)
                 return Mesh.CreateFromSurface(surf, MeshingParameters.FastRenderMesh);
-            GeometryBase geom = null;
             // This fallback catches goo that only casts to GeometryBase, including extrusions, via
             // TryConvertBrep.
-            if (goo.CastTo<GeometryBase>(out geom) && geom != null)
+            if (goo.CastTo(out GeometryBase geom) && geom != null)
             {
                 if (geom is Mesh m2) return m2.DuplicateMesh();
                 if (geom is Brep b2)
@@ -584,14 +573,10 @@ namespace MotionExporter.Components
         private static GeometryBase GooToGeometryBase(IGH_GeometricGoo goo)
         {
             if (goo == null) return null;
-            GeometryBase gb = null;
-            if (goo.CastTo<GeometryBase>(out gb) && gb != null) return gb;
-            Brep brep = null;
-            if (goo.CastTo<Brep>(out brep) && brep != null) return brep;
-            Mesh mesh = null;
-            if (goo.CastTo<Mesh>(out mesh) && mesh != null) return mesh;
-            Surface surf = null;
-            if (goo.CastTo<Surface>(out surf) && surf != null) return surf;
+            if (goo.CastTo(out GeometryBase gb) && gb != null) return gb;
+            if (goo.CastTo(out Brep brep) && brep != null) return brep;
+            if (goo.CastTo(out Mesh mesh) && mesh != null) return mesh;
+            if (goo.CastTo(out Surface surf) && surf != null) return surf;
             return null;
         }
 
@@ -600,10 +585,10 @@ namespace MotionExporter.Components
         {
             // The slider is input index 4. Only the first Number Slider among its sources is used.
             if (Params.Input.Count <= 4) return null;
-            var param4 = Params.Input[4];
-            if (param4 == null || param4.Sources.Count == 0) return null;
-            foreach (var src in param4.Sources)
-                if (src is GH_NumberSlider polledSlider) return polledSlider;
+            var sliderParam = Params.Input[4];
+            if (sliderParam == null || sliderParam.Sources.Count == 0) return null;
+            foreach (var src in sliderParam.Sources)
+                if (src is GH_NumberSlider slider) return slider;
             return null;
         }
 
@@ -644,7 +629,6 @@ namespace MotionExporter.Components
             {
                 if (_previewBox.IsValid)
                 {
-                    var mat = new Rhino.Display.DisplayMaterial(Color.FromArgb(50, 255, 165, 0));
                     args.Display.DrawBox(_previewBox, Color.Orange, 2);
                 }
             }

@@ -46,11 +46,6 @@ namespace Rhino.Runtime
 
 namespace Rhino.Display
 {
-    public class DisplayMaterial
-    {
-        public DisplayMaterial(Color diffuse) { }
-    }
-
     /// <summary>The stand-in has no viewport, so nothing is drawn.</summary>
     public class DisplayPipeline
     {
