@@ -56,7 +56,7 @@ namespace MotionExporter.Components
                 _isDeserialized = true;
                 var triComponent = new D5MeshTriangulateComponent();
                 triComponent.CreateAttributes();
-                triComponent.Attributes.Pivot = new System.Drawing.PointF(this.Attributes.Pivot.X - 180, this.Attributes.Pivot.Y - 11);
+                triComponent.Attributes.Pivot = new PointF(this.Attributes.Pivot.X - 180, this.Attributes.Pivot.Y - 11);
 
                 Rhino.RhinoApp.InvokeOnUiThread(new Action(() =>
                 {
@@ -94,9 +94,8 @@ namespace MotionExporter.Components
             if (geo == null) return;
 
             var output = geo.DuplicateGeometry();
-            GeometryBase gb = null;
 
-            if (output.CastTo(out gb) && gb != null)
+            if (output.CastTo(out GeometryBase gb) && gb != null)
             {
                 gb.UserDictionary.Set("D5_MatID", matId);
             }

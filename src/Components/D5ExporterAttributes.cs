@@ -32,7 +32,7 @@ namespace MotionExporter.Components
 
         public D5ExporterAttributes(D5MotionExporterComponent owner) : base(owner) { }
 
-        private D5MotionExporterComponent Owner => (D5MotionExporterComponent)base.Owner;
+        private new D5MotionExporterComponent Owner => (D5MotionExporterComponent)base.Owner;
 
         // ── Layout ────────────────────────────────────────────────────────────
 
